@@ -13,6 +13,8 @@ using UnityEngine.UI;
 using Object = UnityEngine.Object;
 using TextEditor = BeetleballMenus.TextEditor;
 
+[assembly: MelonLoader.MelonInfo(typeof(Lordania.Mod), "Lordania", "0.1.1", "landavan")]
+
 namespace Lordania
 {
     /// <summary>
