@@ -318,7 +318,7 @@ namespace Lordania
                     Rect action = new(rect.x + 12, rect.y + 27, rect.width - 24, 22);
                     // Enabled is checked again when the queued action runs, because the state may
                     // have changed since the click.
-                    void Queue(object? value) => this.Queue(() => { if (item.Enabled?.Invoke() ?? true) { item.ApplyValue(value); rowErrors.Remove(id); } });
+                    void Queue(object? value) => this.Queue(() => { if (item.Enabled?.Invoke() ?? true) { try { item.ApplyValue(value); rowErrors.Remove(id); } catch (Exception e) { rowErrors[id] = e.GetBaseException().Message; throw; } } });
                     if (item.Kind == MenuItemKind.Button && skin.Click(action, item.Title)) Queue(null);
                     else if (item.Kind == MenuItemKind.Toggle) { bool value = (bool)item.ReadValue()!; if (skin.Click(action, value ? "On" : "Off", value)) Queue(!value); }
                     else if (item.Kind == MenuItemKind.Choice)
