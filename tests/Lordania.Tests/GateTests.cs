@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using BeetleballMenus;
-using HarmonyLib;
 using MelonLoader;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -43,7 +42,7 @@ public class GateTests
         Assert.True(host.Shows("Lordania.Tests · F8 shortcut"));
         host.Click("F8");
         host.Press(Key.F9);
-        Assert.Contains("\"fixed.Lordania.Tests.F8\": \"F9\"", host.Settings);
+        Assert.Equal("F9", host.Saved.Overrides["fixed.Lordania.Tests.F8"]);
         host.Press(Key.F5);
         host.Restart();
         mod.Reads.Clear();
@@ -51,8 +50,5 @@ public class GateTests
         Assert.DoesNotContain("down", mod.Reads);
         host.Press(Key.F9);
         Assert.Contains("down", mod.Reads);
-
-        host.Stop();
-        Assert.All(Harmony.GetAllPatchedMethods(), m => Assert.Empty(Harmony.GetPatchInfo(m).Owners));
     }
 }

@@ -22,7 +22,7 @@ sealed class Host : IDisposable
     public readonly string UserData = Directory.CreateTempSubdirectory("lordania").FullName;
     public readonly ChatPanel Chat = new() { chatInput = new TMP_InputField() };
     public Mod Lordania;
-    public string Settings => File.ReadAllText(Path.Combine(UserData, "Lordania", "settings.json"));
+    public Preferences Saved => Preferences.Read(Path.Combine(UserData, "Lordania", "settings.json"));
 
     public Host(params MelonMod[] mods)
     {
@@ -39,7 +39,7 @@ sealed class Host : IDisposable
         Start();
     }
 
-    void Start()
+    public void Start()
     {
         Lordania = new Mod { Info = typeof(Mod).Assembly.GetCustomAttribute<MelonInfoAttribute>() };
         MelonTypeBase<MelonMod>.RegisteredMelons.Insert(0, Lordania);

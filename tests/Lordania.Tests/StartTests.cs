@@ -24,7 +24,7 @@ public class StartTests
         host.Click("Keys");
         Assert.True(host.Shows(NoKeys));
         host.Press(Key.F5);
-        Assert.Contains("\"LastTab\": \"Keys\"", host.Settings);
+        Assert.Equal("Keys", host.Saved.LastTab);
         host.Restart();
         host.Press(Key.F5);
         Assert.True(host.Shows(NoKeys));
