@@ -32,8 +32,8 @@ namespace UnityEngine.InputSystem
         public ButtonControl rightAltKey => this[Key.RightAlt];
         public ButtonControl leftShiftKey => this[Key.LeftShift];
         public ButtonControl rightShiftKey => this[Key.RightShift];
-        /// <summary>Host control: the key goes down, or comes up.</summary>
-        public void Set(Key key, bool down)
+        /// <summary>The key goes down, or comes up; PlayerLoop.Press and Release set it.</summary>
+        internal void Set(Key key, bool down)
         {
             this[key].Set(down);
             anyKey.Set(keys.Values.Any(k => k.isPressed));

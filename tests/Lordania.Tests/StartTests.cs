@@ -10,7 +10,7 @@ public class StartTests
     const string NoKeys = "No editable shortcuts exposed yet. F5 opens Lordania.";
 
     [Fact]
-    public void F5OpensTheMenuEscapeStepsBackAndTheLastTabIsSaved()
+    public void F5OrTheCornerButtonOpensTheMenuEscapeStepsBackAndTheLastTabIsSaved()
     {
         using var host = new Host();
         Assert.True(host.Shows("Lordania [F5]"));
@@ -18,7 +18,7 @@ public class StartTests
         host.Press(Key.F5);
         Assert.False(MenuHub.IsOpen);
         host.Chat.chatInput.isFocused = false;
-        host.Press(Key.F5);
+        host.Click("Lordania [F5]");
         Assert.True(host.Shows(NoPages));
 
         host.Click("Keys");
