@@ -23,8 +23,9 @@ foreach (Assembly assembly in assemblies)
 }
 List<MelonMod> melons = MelonTypeBase<MelonMod>.RegisteredMelons.ToList();
 foreach (MelonMod mod in melons) mod.OnInitializeMelon();
-// The game's scene: its chat box.
+// The game's scene: its chat box and its font.
 ChatPanel chat = new() { chatInput = new TMP_InputField() };
+new TMP_FontAsset { name = "Fredoka SDF", sourceFontFile = new Font { name = "Fredoka" } };
 PlayerLoop.Frame();
 Print();
 
@@ -35,12 +36,16 @@ for (string? line; (line = Console.ReadLine()) != null;)
     switch (words[0])
     {
         case "press":
-            PlayerLoop.Press(rest.Split('+').Select(ParseKey).ToArray());
+            Key?[] keys = rest.Split('+').Select(ParseKey).ToArray();
+            if (keys.Contains(null)) { Console.WriteLine($"No key named {rest}."); continue; }
+            PlayerLoop.Press(keys.Select(key => key!.Value).ToArray());
             PlayerLoop.Frame();
             PlayerLoop.Release();
             break;
         case "type": PlayerLoop.Type(rest); PlayerLoop.Frame(); break;
-        case "click": PlayerLoop.Click(Point(rest)); PlayerLoop.Frame(); break;
+        case "click":
+            if (Point(rest) is not { } point) { Console.WriteLine($"No label \"{rest}\" was drawn."); continue; }
+            PlayerLoop.Click(point); PlayerLoop.Frame(); break;
         case "frames": for (int i = 1; i < int.Parse(rest); i++) PlayerLoop.Frame(); break;
         case "scene": foreach (MelonMod mod in melons) mod.OnSceneWasLoaded(0, rest); break;
         case "focus": Application.isFocused = rest == "on"; break;
@@ -53,15 +58,16 @@ for (string? line; (line = Console.ReadLine()) != null;)
     Print();
 }
 
-static Key ParseKey(string name) => name switch { "Ctrl" => Key.LeftCtrl, "Alt" => Key.LeftAlt, "Shift" => Key.LeftShift, _ => Enum.Parse<Key>(name, true) };
+static Key? ParseKey(string name) => name switch { "Ctrl" => Key.LeftCtrl, "Alt" => Key.LeftAlt, "Shift" => Key.LeftShift, _ => Enum.TryParse(name, true, out Key key) ? key : null };
 
-// "X Y", or the middle of the first label of the last frame with exactly that text.
-static Vector2 Point(string text)
+// "X Y", or the middle of the first label of the last frame with exactly that text; null if none.
+static Vector2? Point(string text)
 {
     string[] xy = text.Split(' ');
     if (xy.Length == 2 && float.TryParse(xy[0], out float x) && float.TryParse(xy[1], out float y)) return new Vector2(x, y);
-    Rect rect = GUI.Drawn.First(d => d.Text == text).Rect;
-    return new Vector2(rect.x + rect.width / 2, rect.y + rect.height / 2);
+    foreach ((string label, Rect rect) in GUI.Drawn)
+        if (label == text) return new Vector2(rect.x + rect.width / 2, rect.y + rect.height / 2);
+    return null;
 }
 
 // Each label of the frame once, with its rect.
