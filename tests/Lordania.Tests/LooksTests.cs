@@ -1,5 +1,6 @@
 using BeetleballMenus;
 using HarmonyLib;
+using Il2CppTMPro;
 using MelonLoader;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -24,6 +25,13 @@ public class LooksTests
         using var host = new Host();
         host.Press(Key.F5);
         host.Click("Looks");
+        Assert.True(host.Shows("Fredoka not loaded yet · text opacity stays at 100%"));
+        var font = new TMP_FontAsset { name = "Fredoka SDF", sourceFontFile = new Font { name = "Fredoka" } };
+        host.Press(Key.F5);
+        host.Press(Key.F5);
+        Assert.True(host.Shows("Fredoka from Beetleball · text opacity stays at 100%"));
+        UnityEngine.Object.Destroy(font.sourceFontFile);
+        UnityEngine.Object.Destroy(font);
         foreach (string colour in Preferences.Colours) host.Click(colour + "  ›");
         Assert.True(host.Shows("Blue  ›"));
         ClickSlider(host, "Background opacity", "0.70");
