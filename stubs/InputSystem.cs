@@ -22,7 +22,8 @@ namespace UnityEngine.InputSystem
     {
         private readonly Dictionary<Key, ButtonControl> keys = new();
         public static Keyboard current { get; } = new();
-        public ButtonControl this[Key key] => keys.TryGetValue(key, out ButtonControl control) ? control : keys[key] = new ButtonControl(key.ToString());
+        /// <summary>A digit key's control is named by its digit alone, such as "1" for Digit1.</summary>
+        public ButtonControl this[Key key] => keys.TryGetValue(key, out ButtonControl control) ? control : keys[key] = new ButtonControl(key.ToString().Replace("Digit", ""));
         /// <summary>Held while any key is held.</summary>
         public ButtonControl anyKey { get; } = new("anyKey");
         public ButtonControl escapeKey => this[Key.Escape];

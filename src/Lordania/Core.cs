@@ -201,7 +201,9 @@ sealed class ShortcutGate : IDisposable
     public static bool Pressed(UnityEngine.InputSystem.Controls.ButtonControl key, string owner)
     {
         if (Blocked) return false;
-        string custom = Remap(owner, key.name);
+        // A digit key's control is named by its digit alone, while its remap is kept under the key
+        // name, such as Digit1.
+        string custom = Remap(owner, key.name.Length == 1 && char.IsDigit(key.name[0]) ? "Digit" + key.name : key.name);
         return custom == null ? key.wasPressedThisFrame : Keys.Validate(custom, out Chord chord) && Keys.Pressed(chord);
     }
     public static bool Released(UnityEngine.InputSystem.Controls.ButtonControl key, string owner) { return !Blocked && key.wasReleasedThisFrame; }

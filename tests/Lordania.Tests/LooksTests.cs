@@ -76,14 +76,14 @@ public class LooksTests
         Assert.Equal(0, hooks());
 
         host.Click("Keys");
-        host.Click("F8");
+        host.Click("Digit8");
         host.Lordania.OnSceneWasLoaded(1, "Arena");
         host.Frame();
-        Assert.False(host.Shows("Press a key for F8 shortcut · Esc cancels"));
-        host.Click("F8");
+        Assert.False(host.Shows("Press a key for Digit8 shortcut · Esc cancels"));
+        host.Click("Digit8");
         Application.isFocused = false;
         host.Frame();
-        Assert.False(host.Shows("Press a key for F8 shortcut · Esc cancels"));
+        Assert.False(host.Shows("Press a key for Digit8 shortcut · Esc cancels"));
         host.Stop();
         Assert.All(Harmony.GetAllPatchedMethods(), m => Assert.Empty(Harmony.GetPatchInfo(m).Owners));
         MenuHub.ClaimPresentation().Dispose();
