@@ -144,7 +144,7 @@ sealed class LegacyAdapters:IDisposable{
 			mods.WindowIsOpen=()=>Read(mod,"Visible")is true;
 		}else if(type.FullName=="BeetleballReplayMod.BeetleballReplayMod"){
 			mods.OpenWindow=()=>{var browser=Read(mod,"_browser")??throw new InvalidOperationException("Replay browser is not ready.");if(Read(browser,"Visible") is not true)Call(browser,"Toggle");};
-			mods.WindowIsOpen=()=>Read(Read(mod,"_browser"),"Visible") is true;
+			mods.WindowIsOpen=()=>Read(mod,"_browser")is{}browser&&Read(browser,"Visible") is true;
 		}else if(type.Namespace=="BeetleballGoalSpeedometer"){mods.OpenWindow=()=>Call(mod,"SetStatsVisible",true);mods.WindowIsOpen=()=>Read(mod,"_showStats")is true;}
 		else if(type.Name=="PracticeMod"||type.FullName?.Contains("PracticeModLite")==true){
 			foreach(var action in type.Name=="PracticeMod"?new[]{"SaveState","LoadState","SpawnBall"}:new[]{"SavePosition","ResetPosition","ExportDebugLogs"})
@@ -196,7 +196,7 @@ sealed class LegacyAdapters:IDisposable{
 		menu.Add(MenuItem.Button("equip","Equip file",()=>{var state=Call(stateFilesType,"Open",path.Trim().Trim('"'))!;Call(persistenceType,"Equip",state);}));
 		menu.Add(MenuItem.Button("folder","Copy saves folder",()=>GUIUtility.systemCopyBuffer=Read(persistenceType,"Folder")?.ToString()??""));
 		definition.OpenWindow=()=>{var panel=Read(mod,"Panel")!;if(Read(panel,"Visible")is not true)Call(panel,"Toggle");Call(mod,"Refresh");};
-		definition.WindowIsOpen=()=>Read(Read(mod,"Panel"),"Visible")is true;
+		definition.WindowIsOpen=()=>Read(mod,"Panel")is{}panel&&Read(panel,"Visible")is true;
 		menu.Add(MenuItem.Label("files",()=>"Open Quill's window to browse, import and equip saved files."));
 	}
 	/// <summary>

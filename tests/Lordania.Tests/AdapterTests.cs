@@ -53,6 +53,12 @@ namespace BeetleballGoalSpeedometer
     }
 }
 
+namespace BeetleballReplayMod
+{
+    public sealed class Browser { public bool Visible; void Toggle() { Visible = !Visible; } }
+    public sealed class BeetleballReplayMod : MelonMod { public Browser _browser = new(); }
+}
+
 namespace BeetleballTAS
 {
     /// <summary>Lacks the settings its adapter reads.</summary>
@@ -70,7 +76,8 @@ namespace Lordania.Tests
             ChatCommands.Main commands = new();
             GoalSpeedImpact.GoalSpeedImpactMod impact = new();
             BeetleballGoalSpeedometer.SpeedometerMod speedometer = new();
-            using var host = new Host(prefs, commands, impact, speedometer, new BeetleballTAS.TasMod());
+            BeetleballReplayMod.BeetleballReplayMod replay = new();
+            using var host = new Host(prefs, commands, impact, speedometer, replay, new BeetleballTAS.TasMod());
             Assert.Equal("Alt+F5", commands.Settings.MenuKey);
             Assert.True(File.Exists(Path.Combine(host.UserData, "ChatCommandsPlus", "settings.json.before-lordania.bak")));
             host.Press(Key.F5);
@@ -107,6 +114,12 @@ namespace Lordania.Tests
             host.Click("Open Goal Speedometer window", 1);
             Assert.True(speedometer._showStats && !MenuHub.IsOpen);
             speedometer._showStats = false;
+            host.Frame();
+            Assert.True(MenuHub.IsOpen);
+            host.Click("Replay");
+            host.Click("Open Replay window", 1);
+            Assert.True(replay._browser.Visible && !MenuHub.IsOpen);
+            replay._browser = null;
             host.Frame();
             Assert.True(MenuHub.IsOpen);
 
