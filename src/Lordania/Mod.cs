@@ -535,8 +535,8 @@ namespace Lordania
                 // are still held from before, and no text is being typed.
                 if (!MenuHub.IsOpen && external == null && !ShortcutGate.WaitForRelease && !Typing())
                     foreach (ModBinding binding in bindings)
-                        if (binding.Invoke != null && (binding.Available?.Invoke() ?? true) && Keys.Validate(binding.Get(), out Chord parsed) && Keys.Pressed(parsed))
-                            try { binding.Invoke(); } catch (Exception e) { Report(e.Message); }
+                        try { if (binding.Invoke != null && (binding.Available?.Invoke() ?? true) && Keys.Validate(binding.Get(), out Chord parsed) && Keys.Pressed(parsed)) binding.Invoke(); }
+                        catch (Exception e) { Report(e.Message); }
                 performance.Frame();
             }
             catch (Exception e) { LoggerInstance.Error("Lordania: " + e); Close(); }

@@ -43,6 +43,12 @@ public class KeyTests
         host.Chat.chatInput.isFocused = false;
         host.Press(Key.LeftCtrl, Key.G);
         Assert.Equal(1, jumps);
+        using (BindingHub.Register(new ModBinding("tests.broken", "Tests", "Broken", () => throw new InvalidOperationException("No key."), _ => { }) { Invoke = () => { } }))
+        {
+            host.Frame();
+            host.Press(Key.LeftCtrl, Key.G);
+            Assert.Equal(2, jumps);
+        }
 
         jump = "F7";
         host.Restart();
