@@ -562,8 +562,8 @@ namespace Lordania
             external = null; sawExternal = false; capture = null; editor.Blur(); dragging = null; CacheChat();
             // A remembered tab whose mod page is gone falls back to Mods.
             if (tab is not ("Mods" or "Keys" or "Looks" or "Performance") && !menus.Any(m => m.Id == tab)) tab = "Mods";
-            // Forces a rebuild when the font was not loaded yet.
-            MenuHub.ShowBrowser(); skinDirty = skin == null || skin.Fredoka == null;
+            // Forces a rebuild when the font was not loaded yet; a rebuild already pending stays.
+            MenuHub.ShowBrowser(); skinDirty |= skin == null || skin.Fredoka == null;
         }
 
         private void RefreshAdapters()
