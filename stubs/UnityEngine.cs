@@ -1,7 +1,6 @@
 // Stand-in for the Unity engine (UnityEngine): IMGUI records what is drawn instead of rendering it,
 // the legacy Input reads the stand-in keyboard, and the scene's live objects are kept in one list.
 // It renders nothing; PlayerLoop.cs runs the frames.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine.InputSystem;

@@ -9,9 +9,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using UnityEngine;
-using UnityInput=UnityEngine.Input;
 
 namespace Lordania;
 
