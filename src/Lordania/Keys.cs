@@ -18,14 +18,14 @@ internal static class Keys
             key != Key.LeftShift && key != Key.RightShift && key != Key.LeftCtrl &&
             key != Key.RightCtrl && key != Key.LeftAlt && key != Key.RightAlt;
     }
-    public static bool Pressed(Chord key)
+    public static bool Pressed(Chord chord)
     {
         var keyboard = Keyboard.current;
         // Modifiers must match exactly, so a bind of plain F2 does not fire while Ctrl is held.
-        return keyboard is not null && Enum.TryParse(key.Key, true, out Key k) && keyboard[k].wasPressedThisFrame &&
-            key.Ctrl == (keyboard.leftCtrlKey.isPressed || keyboard.rightCtrlKey.isPressed) &&
-            key.Alt == (keyboard.leftAltKey.isPressed || keyboard.rightAltKey.isPressed) &&
-            key.Shift == (keyboard.leftShiftKey.isPressed || keyboard.rightShiftKey.isPressed);
+        return keyboard is not null && Enum.TryParse(chord.Key, true, out Key key) && keyboard[key].wasPressedThisFrame &&
+            chord.Ctrl == (keyboard.leftCtrlKey.isPressed || keyboard.rightCtrlKey.isPressed) &&
+            chord.Alt == (keyboard.leftAltKey.isPressed || keyboard.rightAltKey.isPressed) &&
+            chord.Shift == (keyboard.leftShiftKey.isPressed || keyboard.rightShiftKey.isPressed);
     }
     /// <summary>A pressed non-modifier key plus current modifiers, for bind capture.</summary>
     public static string Capture()

@@ -78,7 +78,7 @@ sealed class LegacyAdapters:IDisposable{
 		// with the shared menu themselves.
 		foreach(var mod in mods.Where(m=>m is not Mod&&m.GetType().Namespace!="BeetleballMenus")){
 			try{Adapt(mod);}
-			catch(Exception ex){report($"{mod.Info.Name}: adapter unavailable ({ex.GetBaseException().Message})");var owner="unavailable."+mod.GetType().FullName;tokens.Add(MenuHub.Register(new MenuDefinition(owner,mod.Info.Name,"").Add(MenuItem.Label("status",()=>"Loaded, but this build's adapter is unavailable. Use its original menu."))));}
+			catch(Exception ex){report($"{mod.Info.Name}: adapter unavailable ({ex.GetBaseException().Message})");var id="unavailable."+mod.GetType().FullName;tokens.Add(MenuHub.Register(new MenuDefinition(id,mod.Info.Name,"").Add(MenuItem.Label("status",()=>"Loaded, but this build's adapter is unavailable. Use its original menu."))));}
 		}
 	}
 	void AddKey(string id,string owner,string title,object entry){
@@ -112,8 +112,8 @@ sealed class LegacyAdapters:IDisposable{
 			"BeetleballReplayMod.BeetleballReplayMod"=>"Replay","BeetleballGoalSpeedometer.SpeedometerMod"=>"Goal Speedometer",
 			"BeetleballPracticeMod.PracticeMod"=>"Practice","BeetleballPracticeModLite.PracticeModLite"=>"Practice Lite",
 			"ChatCommands.Main"=>"Commands","Quill.Main"=>"Quill",_=>owner};
-		var mods=new ModDefinition(id,owner){Description=mod.Info.Version+" · "+mod.Info.Author};
-		var menu=new MenuDefinition(id,owner,mods.Description);
+		var definition=new ModDefinition(id,owner){Description=mod.Info.Version+" · "+mod.Info.Author};
+		var menu=new MenuDefinition(id,owner,definition.Description);
 		// Entries are tracked by reference, so one preference entry reachable from a field and
 		// from a dictionary becomes only one binding.
 		var seen=new HashSet<object>(ReferenceEqualityComparer.Instance);
@@ -135,25 +135,25 @@ sealed class LegacyAdapters:IDisposable{
 			}
 		}
 		if(type.FullName=="ChatCommands.Main")Commands(mod,id,menu);
-		else if(type.FullName=="Quill.Main")Quill(mod,id,menu,mods);
+		else if(type.FullName=="Quill.Main")Quill(mod,id,menu,definition);
 		else if(type.FullName=="BeetleballTAS.TasMod"){
 			StringDictionary(mod,Read(Read(mod,"Settings"),"Keys") as IDictionary,id,owner,"SaveSettings");
-			mods.OpenWindow=()=>{if(Read(mod,"Visible") is not true)Call(mod,"ToggleMenu");};
-			mods.WindowIsOpen=()=>Read(mod,"Visible")is true;
+			definition.OpenWindow=()=>{if(Read(mod,"Visible") is not true)Call(mod,"ToggleMenu");};
+			definition.WindowIsOpen=()=>Read(mod,"Visible")is true;
 		}else if(type.FullName=="BeetleballReplayMod.BeetleballReplayMod"){
-			mods.OpenWindow=()=>{var browser=Read(mod,"_browser")??throw new InvalidOperationException("Replay browser is not ready.");if(Read(browser,"Visible") is not true)Call(browser,"Toggle");};
-			mods.WindowIsOpen=()=>Read(mod,"_browser")is{}browser&&Read(browser,"Visible") is true;
-		}else if(type.Namespace=="BeetleballGoalSpeedometer"){mods.OpenWindow=()=>Call(mod,"SetStatsVisible",true);mods.WindowIsOpen=()=>Read(mod,"_showStats")is true;}
+			definition.OpenWindow=()=>{var browser=Read(mod,"_browser")??throw new InvalidOperationException("Replay browser is not ready.");if(Read(browser,"Visible") is not true)Call(browser,"Toggle");};
+			definition.WindowIsOpen=()=>Read(mod,"_browser")is{}browser&&Read(browser,"Visible") is true;
+		}else if(type.Namespace=="BeetleballGoalSpeedometer"){definition.OpenWindow=()=>Call(mod,"SetStatsVisible",true);definition.WindowIsOpen=()=>Read(mod,"_showStats")is true;}
 		else if(type.Name=="PracticeMod"||type.FullName?.Contains("PracticeModLite")==true){
 			foreach(var action in type.Name=="PracticeMod"?new[]{"SaveState","LoadState","SpawnBall"}:new[]{"SavePosition","ResetPosition","ExportDebugLogs"})
 				if(type.GetMethod(action,All)!=null)menu.Add(MenuItem.Button(action,Nice(action),()=>Call(mod,action)));
-			if(type.GetMethod("SetMenuVisible",All)!=null){mods.OpenWindow=()=>Call(mod,"SetMenuVisible",true);mods.WindowIsOpen=()=>Read(mod,"_showMenu")is true;}
+			if(type.GetMethod("SetMenuVisible",All)!=null){definition.OpenWindow=()=>Call(mod,"SetMenuVisible",true);definition.WindowIsOpen=()=>Read(mod,"_showMenu")is true;}
 			if(type.GetField("_status",All)!=null)menu.Add(MenuItem.Label("status",()=>Read(mod,"_status")?.ToString()??""));
 		}
 		else if(type.FullName=="RandomOpponentBots.RandomOpponentBotsMod")menu.Add(MenuItem.Button("spawn","Spawn an opponent",()=>Call(mod,"SpawnRandomOpponent")));
 		else if(type.FullName=="PooTubeShorts.PooTubeShortsMod")menu.Add(MenuItem.Label("legacy",()=>"This build keeps its existing F10 settings window. Its browser-scrolling bind is edited there."));
 		menu.Add(MenuItem.Label("integration",()=>"Keys exposed by this build appear in Keys. Fixed shortcuts require a mod update."));
-		tokens.Add(MenuHub.Register(menu));mods.MenuId=id;tokens.Add(ModHub.Register(mods));
+		tokens.Add(MenuHub.Register(menu));definition.MenuId=id;tokens.Add(ModHub.Register(definition));
 	}
 	void StringDictionary(object mod,IDictionary dict,string id,string owner,string save){
 		if(dict==null)return;

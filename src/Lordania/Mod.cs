@@ -69,8 +69,8 @@ namespace Lordania
             if (!initialized) return;
             // The launcher appears only while the cursor is visible and no separate mod window is
             // in use.
-            bool separateVisible = Cursor.visible && external is null;
-            if (!MenuHub.IsOpen && !performance.Enabled && !separateVisible) return;
+            bool launcherVisible = Cursor.visible && external is null;
+            if (!MenuHub.IsOpen && !performance.Enabled && !launcherVisible) return;
             Matrix4x4 guiMatrix = GUI.matrix;
             Color guiColor = GUI.color, guiBackgroundColor = GUI.backgroundColor, guiContentColor = GUI.contentColor;
             int guiDepth = GUI.depth;
@@ -86,7 +86,7 @@ namespace Lordania
                 // The UI scales with screen width against a 1400-pixel layout, clamped to
                 // 0.65–1.3. For example, 1920 px gives about 1.37, which clamps to 1.3.
                 scale = Math.Clamp(Screen.width / 1400f, .65f, 1.3f);
-                if (separateVisible)
+                if (launcherVisible)
                 {
                     // The launcher is drawn in raw screen pixels, before the scaled matrix is
                     // applied, so it stays at a fixed size in the corner.
@@ -101,7 +101,7 @@ namespace Lordania
                 float width = Screen.width / scale, height = Screen.height / scale;
                 if (!MenuHub.IsOpen)
                 {
-                    if (performance.Enabled) DrawMeter(width, height, separateVisible);
+                    if (performance.Enabled) DrawMeter(width, height, launcherVisible);
                     return;
                 }
                 // The panel covers roughly the top half of the screen (51% of the height), inset
