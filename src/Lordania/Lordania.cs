@@ -263,7 +263,7 @@ sealed class Performance:IDisposable{
 		// Drained totals are averaged over the frames in the window, so a mod whose method ran for
 		// 12 ms across 6 frames shows 2 ms per frame; Math.Max keeps a zero frame count from
 		// dividing by zero.
-		lock(gate){Snapshot.Clear();foreach(var pair in totals.Drain(System.Diagnostics.Stopwatch.Frequency))Snapshot[pair.Key]=(pair.Value.Item1/Math.Max(1,frames),pair.Value.Item2);}
+		lock(gate){Snapshot.Clear();foreach(var pair in totals.Drain(System.Diagnostics.Stopwatch.Frequency))Snapshot[pair.Key]=(pair.Value.milliseconds/Math.Max(1,frames),pair.Value.calls);}
 		frames=0;windowStart=System.Diagnostics.Stopwatch.GetTimestamp();
 	}
 	/// <summary>

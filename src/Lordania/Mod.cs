@@ -81,7 +81,7 @@ namespace Lordania
                 // once per draw instead of once per control.
                 if (skinDirty) { skin?.Dispose(); skin = new Skin(settings); skinDirty = false; }
                 skin ??= new Skin(settings);
-                Color guiWhite = Color.white; GUI.contentColor = guiWhite; GUI.backgroundColor = guiWhite; GUI.color = guiWhite; GUI.enabled = true;
+                GUI.contentColor = Color.white; GUI.backgroundColor = Color.white; GUI.color = Color.white; GUI.enabled = true;
                 GUI.depth = -1400;
                 // The UI scales with screen width against a 1400-pixel layout, clamped to
                 // 0.65–1.3. For example, 1920 px gives about 1.37, which clamps to 1.3.
@@ -261,7 +261,7 @@ namespace Lordania
                 if (skin.Click(new Rect(body.x, body.y + 53, 220, 34), "Turn on live timing")) Queue(() => SetPerformance(true));
                 return;
             }
-            (string, (double, long))[] rows = loaded.Select(m => (m.Info.Name, performance.Snapshot.GetValueOrDefault(m.Info.Name))).OrderByDescending(m => m.Item2.Item1).ToArray();
+            (string, (double, long))[] rows = loaded.Select(m => (m.Info.Name, performance.Snapshot.GetValueOrDefault(m.Info.Name))).OrderByDescending(m => m.Item2.Milliseconds).ToArray();
             foreach (((string name, (double avg, long total)), Rect r) in Page(body, rows))
             {
                 GUI.Box(r, "", skin!.Row); skin.Label(new Rect(r.x + 12, r.y + 3, r.width - 140, 25), name);
@@ -273,7 +273,7 @@ namespace Lordania
 
         private void DrawMeter(float width, float height, bool launcherVisible)
         {
-            KeyValuePair<string, (double avg, long total)>[] rows = performance.Snapshot.OrderByDescending(x => x.Value.Item1).Take(5).ToArray();
+            KeyValuePair<string, (double avg, long total)>[] rows = performance.Snapshot.OrderByDescending(x => x.Value.Milliseconds).Take(5).ToArray();
             // When the launcher is visible, the meter moves up to avoid covering it. The margin is
             // 240 screen pixels converted to scaled units.
             float bottomMargin = launcherVisible ? 240 / scale : 12f;
